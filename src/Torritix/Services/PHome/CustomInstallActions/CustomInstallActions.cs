@@ -258,9 +258,8 @@ namespace Torritix.Services.PHome.CustomInstallActions
                     PersistenceManager persistenceManager = PersistenceManager.GetInstance();
                     ApplicationSettings.CompanyName = CompanyName;
                     ApplicationSettings.Country = country;
-                    // ToLower throws if PreferredLanguage is missing, because
-                    // Convert.ToString(null) returns null; the catch below then logs it and no
-                    // contact details are migrated.
+                    // Convert.ToString gives an empty string for a missing value, so a missing
+                    // PreferredLanguage is stored empty and the contacts are still migrated.
                     ApplicationSettings.PreferredLanguage = preferredLanguage.ToLower();
                     // Only the exact value "0" disables email; a missing or any other value
                     // enables it.
