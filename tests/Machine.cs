@@ -33,6 +33,8 @@ namespace Torritix.Services.PHome.CustomInstallActions.Tests
 
         static Machine()
         {
+            if (Directory.Exists(Folder))
+                Directory.Delete(Folder, true);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogFolder);
             Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
