@@ -98,7 +98,7 @@ namespace Torritix.Services.PHome.CustomInstallActions.Tests
         public void AddDiagnosticsToolStoresTheToolByEventSourceAndModelElseByADsetType()
         {
             Machine.Reset();
-            Machine.Seed("INSERT INTO AssetOverview (ServiceTag, DeviceType, EventSource, Model) VALUES ('A', 'Server', 'storagearray', 'sa100'), ('B', 'Server', 'x', 'y'), ('C', 'Switch', 'x', 'y');");
+            Machine.Query(OldAssetOverview + "INSERT INTO AssetOverview (ServiceTag, DeviceType, EventSource, Model) VALUES ('A', 'Server', 'storagearray', 'sa100'), ('B', 'Server', 'x', 'y'), ('C', 'Switch', 'x', 'y');");
 
             Machine.Run("AddDiagnosticsTool");
 

@@ -10,6 +10,7 @@ namespace Torritix.Services.Ph.Ome.Persistence
     using System.Linq;
     using System.Net;
     using System.Reflection;
+    using System.Text.RegularExpressions;
 
     /// <summary>
     /// Reads and writes the persistable objects in phome.db, each type in the table of its name
@@ -43,7 +44,7 @@ namespace Torritix.Services.Ph.Ome.Persistence
 
         /// <summary>
         /// Opens phome.db where AlterAssetOverview finds it, two folders above the install
-        /// directory, and applies the schema
+        /// directory, applies the schema and adds to AssetOverview the columns that it lacks
         /// </summary>
         private PersistenceManager()
         {
@@ -58,7 +59,15 @@ namespace Torritix.Services.Ph.Ome.Persistence
             }
 
             connectionString = "Data Source=" + folder + "\\phome.db";
-            Execute(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SCHEMA_FILE_NAME)), null, null);
+            string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SCHEMA_FILE_NAME));
+            Execute(schema, null, null);
+
+            // An earlier version's AssetOverview keeps its rows and gets the columns added since,
+            // each of the type that the schema gives it.
+            var columns = new List<string>();
+            Execute("PRAGMA table_info(AssetOverview)", null, row => columns.Add(row.GetString(1)));
+            foreach (PropertyInfo property in typeof(AssetOverview).GetProperties().Where(p => !columns.Contains(p.Name, StringComparer.OrdinalIgnoreCase)))
+                Execute("ALTER TABLE AssetOverview ADD COLUMN " + property.Name + " " + Regex.Match(schema, @"\b" + property.Name + @" (\w+)").Groups[1].Value, null, null);
         }
 
         /// <summary>
