@@ -398,7 +398,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
         /// Retrieves Phome Third Party Backup directory path
         /// </summary>
         /// <returns>Phome Third Party Backup directory path</returns>
-        private static string GetPhomeDBBackupPath()
+        internal static string GetPhomeDBBackupPath()
         {
             RegistryKey regKey = Registry.LocalMachine.OpenSubKey(REGISTRY_ROOT, false);
             if (regKey != null)

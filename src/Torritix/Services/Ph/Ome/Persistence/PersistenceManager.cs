@@ -1,14 +1,13 @@
 namespace Torritix.Services.Ph.Ome.Persistence
 {
+    using Torritix.Services.PHome.CustomInstallActions;
     using Torritix.Services.PHome.Objects.Persistable;
     using Torritix.Services.PHome.Objects.Serviceable;
-    using Microsoft.Win32;
     using System;
     using System.Collections.Generic;
     using System.Data.SQLite;
     using System.IO;
     using System.Linq;
-    using System.Net;
     using System.Reflection;
     using System.Text.RegularExpressions;
 
@@ -18,21 +17,6 @@ namespace Torritix.Services.Ph.Ome.Persistence
     /// </summary>
     public class PersistenceManager
     {
-        /// <summary>
-        /// PHome registry root path
-        /// </summary>
-        private const string REGISTRY_ROOT = "SOFTWARE\\Torritix\\Torritix Integrated Support";
-
-        /// <summary>
-        /// To query Install directory of Phome
-        /// </summary>
-        private const string INSTALL_DIR_KEY_NAME = "InstallDir";
-
-        /// <summary>
-        /// Folder of the database when the install directory value is empty
-        /// </summary>
-        private const string PHOMEDB_BACKUP_PATH = @"C:\Program Files (x86)\Torritix";
-
         /// <summary>
         /// The schema file beside the program, applied when the database is opened
         /// </summary>
@@ -48,17 +32,7 @@ namespace Torritix.Services.Ph.Ome.Persistence
         /// </summary>
         private PersistenceManager()
         {
-            string folder = string.Empty;
-            RegistryKey regKey = Registry.LocalMachine.OpenSubKey(REGISTRY_ROOT, false);
-            if (regKey != null)
-            {
-                string installLocation = Convert.ToString(regKey.GetValue(INSTALL_DIR_KEY_NAME, null));
-                folder = PHOMEDB_BACKUP_PATH;
-                if (!string.IsNullOrEmpty(installLocation))
-                    folder = Directory.GetParent(Directory.GetParent(WebUtility.HtmlDecode(installLocation)).FullName).FullName;
-            }
-
-            connectionString = "Data Source=" + folder + "\\phome.db";
+            connectionString = "Data Source=" + CustomInstallActions.GetPhomeDBBackupPath() + "\\phome.db";
             string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SCHEMA_FILE_NAME));
             Execute(schema, null, null);
 
