@@ -15,6 +15,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
     using System.Management;
     using System.Net;
     using System.ServiceProcess;
+    using System.Text.RegularExpressions;
     using System.Threading;
     using System.Windows.Forms;
 
@@ -220,10 +221,9 @@ namespace Torritix.Services.PHome.CustomInstallActions
             string disApplicationPath = Convert.ToString(Registry.LocalMachine.OpenSubKey(REGISTRY_ROOT, false).GetValue(INSTALL_DIR_KEY_NAME, null));
             if (string.IsNullOrEmpty(disApplicationPath))
                 return string.Empty;
-            // The path is upper-cased before the replace, so every occurrence of "BIN" anywhere in
-            // the path becomes "WWWROOT", not only a trailing bin folder; e.g. "c:\x\bin" gives
-            // "C:\X\WWWROOT".
-            return disApplicationPath.ToUpper().Replace(STRING_TO_REPLACE, STRING_TO_REPLACE_WITH);
+            // The path is upper-cased, then each folder named "BIN" becomes "WWWROOT", while "BIN"
+            // inside another folder name stays; e.g. "c:\cabinet\bin" gives "C:\CABINET\WWWROOT".
+            return Regex.Replace(disApplicationPath.ToUpper(), @"(?<![^\\/])" + STRING_TO_REPLACE + @"(?![^\\/])", STRING_TO_REPLACE_WITH);
         }
 
         /// <summary>
@@ -482,14 +482,15 @@ namespace Torritix.Services.PHome.CustomInstallActions
 
                 if (!CheckforDset())
                 {
-                    // Searches the standard uninstall list for the first entry whose display name
-                    // contains the product name; the subkey name is used as the product code for
-                    // msiexec.
-                    RegistryKey regKey = Registry.LocalMachine.OpenSubKey(UninstallPath);
+                    // Searches the uninstall list, in the registry view where DSET was found, for the
+                    // first entry whose display name contains the product name; the subkey name is
+                    // used as the product code for msiexec.
+                    RegistryKey regKey = reg_Key.OpenSubKey(UninstallPath);
                     foreach (string subkey_Name in regKey.GetSubKeyNames())
                     {
                         RegistryKey subkey = regKey.OpenSubKey(subkey_Name);
                         string msitoRemove = (string)subkey.GetValue("DisplayName");
+                        subkey.Close();
 
                         if (msitoRemove != null && msitoRemove.Contains("Torritix System E-Support Tool"))
                         {
@@ -575,11 +576,12 @@ namespace Torritix.Services.PHome.CustomInstallActions
 
                 if (!CheckForLasso())
                 {
-                    RegistryKey regKey = Registry.LocalMachine.OpenSubKey(UninstallPath);
+                    RegistryKey regKey = reg_Key.OpenSubKey(UninstallPath);
                     foreach (string subkey_Name in regKey.GetSubKeyNames())
                     {
                         RegistryKey subkey = regKey.OpenSubKey(subkey_Name);
                         string msitoRemove = (string)subkey.GetValue("DisplayName");
+                        subkey.Close();
                         // Matches any display name containing "Lasso", so the first such entry in
                         // enumeration order is the one removed.
                         if (msitoRemove != null && msitoRemove.Contains("Lasso"))
