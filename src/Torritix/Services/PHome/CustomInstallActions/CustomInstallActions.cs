@@ -337,7 +337,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
             try
             {
                 // The database lives two directory levels above the configured install directory.
-                string dataSource = @GetPhomeDBBackupPath();
+                string dataSource = GetPhomeDBBackupPath();
                 string data = "Data Source=" + dataSource + "\\phome.db";
 
                 using (SQLiteConnection conn = new SQLiteConnection(data))
@@ -462,7 +462,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
         public static bool UninstallDsetBuild(bool setMSI = false)
         {
             string windowsInstallerPath = Environment.SystemDirectory;
-            string windowsInstallerFileName = "MSIExec.exe"; ;
+            string windowsInstallerFileName = "MSIExec.exe";
             string arguments = "";
             string productGuid = null;
             log.Source = "Application";
