@@ -473,8 +473,8 @@ namespace Torritix.Services.PHome.CustomInstallActions
                 // The second lookup opens the same path again under whichever base key
                 // GetLocalRegistryKey returned; a null result means the tool is not installed and
                 // nothing is run.
-                var asset = reg_Key.OpenSubKey(DsetRegKey, false);
-                if (asset == null)
+                var toolKey = reg_Key.OpenSubKey(DsetRegKey, false);
+                if (toolKey == null)
                 {
                     log.WriteEntry("CustomInstallActions.UninstallDsetBuild() - DSET is Not Installed ");
                     return false;
@@ -489,10 +489,10 @@ namespace Torritix.Services.PHome.CustomInstallActions
                     foreach (string subkey_Name in regKey.GetSubKeyNames())
                     {
                         RegistryKey subkey = regKey.OpenSubKey(subkey_Name);
-                        string msitoRemove = (string)subkey.GetValue("DisplayName");
+                        string displayName = (string)subkey.GetValue("DisplayName");
                         subkey.Close();
 
-                        if (msitoRemove != null && msitoRemove.Contains("Torritix System E-Support Tool"))
+                        if (displayName != null && displayName.Contains("Torritix System E-Support Tool"))
                         {
                             productGuid = subkey_Name;
                             break;
@@ -567,8 +567,8 @@ namespace Torritix.Services.PHome.CustomInstallActions
             {
                 //Check if application is installed. 
                 RegistryKey reg_Key = GetLocalRegistryKey(LassoRegKey);
-                var asset = reg_Key.OpenSubKey(LassoRegKey, false);
-                if (asset == null)
+                var toolKey = reg_Key.OpenSubKey(LassoRegKey, false);
+                if (toolKey == null)
                 {
                     log.WriteEntry("CustomInstallActions.UninstallLassoBuild() - Lasso is Not Installed ");
                     return false;
@@ -580,11 +580,11 @@ namespace Torritix.Services.PHome.CustomInstallActions
                     foreach (string subkey_Name in regKey.GetSubKeyNames())
                     {
                         RegistryKey subkey = regKey.OpenSubKey(subkey_Name);
-                        string msitoRemove = (string)subkey.GetValue("DisplayName");
+                        string displayName = (string)subkey.GetValue("DisplayName");
                         subkey.Close();
                         // Matches any display name containing "Lasso", so the first such entry in
                         // enumeration order is the one removed.
-                        if (msitoRemove != null && msitoRemove.Contains("Lasso"))
+                        if (displayName != null && displayName.Contains("Lasso"))
                         {
                             productGuid = subkey_Name;
                             break;
@@ -736,24 +736,24 @@ namespace Torritix.Services.PHome.CustomInstallActions
 
             // The event source and model lookup has priority; only when it finds nothing is the
             // general support filter used, and then only a DSET result is accepted.
-            var deviceFilter = DeviceFilter.Instance.GetDiagnosticForEventSourceAndModel(asset.EventSource, asset.Model);
+            var supportedDevice = DeviceFilter.Instance.GetDiagnosticForEventSourceAndModel(asset.EventSource, asset.Model);
 
-            if (null == deviceFilter)
+            if (null == supportedDevice)
             {
-                deviceFilter = DeviceFilter.Instance.IsSupported(asset);
-                if (!deviceFilter.Diagnostic.Type.Equals("DSET", StringComparison.CurrentCultureIgnoreCase))
+                supportedDevice = DeviceFilter.Instance.IsSupported(asset);
+                if (!supportedDevice.Diagnostic.Type.Equals("DSET", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    deviceFilter = null;
+                    supportedDevice = null;
                 }
             }
 
-            if (null != deviceFilter)
+            if (null != supportedDevice)
             {
-                if (deviceFilter.Diagnostic.Type.Equals("LASSO", StringComparison.CurrentCultureIgnoreCase))
+                if (supportedDevice.Diagnostic.Type.Equals("LASSO", StringComparison.CurrentCultureIgnoreCase))
                 {
                     diagnosticTool = DiagnosticTool.LASSO;
                 }
-                else if (deviceFilter.Diagnostic.Type.Equals("DSET", StringComparison.CurrentCultureIgnoreCase))
+                else if (supportedDevice.Diagnostic.Type.Equals("DSET", StringComparison.CurrentCultureIgnoreCase))
                 {
                     diagnosticTool = DiagnosticTool.DSET;
                 }
