@@ -253,10 +253,10 @@ namespace Torritix.Services.PHome.CustomInstallActions
 
                     string sendEmail = Convert.ToString(regKey.GetValue("SendEmail", null));
                     string country = Convert.ToString(regKey.GetValue("Country", null));
-                    string CompanyName = Convert.ToString(regKey.GetValue("CompanyName", null));
+                    string companyName = Convert.ToString(regKey.GetValue("CompanyName", null));
 
                     PersistenceManager persistenceManager = PersistenceManager.GetInstance();
-                    ApplicationSettings.CompanyName = CompanyName;
+                    ApplicationSettings.CompanyName = companyName;
                     ApplicationSettings.Country = country;
                     // Convert.ToString gives an empty string for a missing value, so a missing
                     // PreferredLanguage is stored empty and the contacts are still migrated.
@@ -469,11 +469,11 @@ namespace Torritix.Services.PHome.CustomInstallActions
             try
             {
                 //Check if application is installed. 
-                RegistryKey reg_Key = GetLocalRegistryKey(DsetRegKey);
+                RegistryKey baseKey = GetLocalRegistryKey(DsetRegKey);
                 // The second lookup opens the same path again under whichever base key
                 // GetLocalRegistryKey returned; a null result means the tool is not installed and
                 // nothing is run.
-                var toolKey = reg_Key.OpenSubKey(DsetRegKey, false);
+                var toolKey = baseKey.OpenSubKey(DsetRegKey, false);
                 if (toolKey == null)
                 {
                     log.WriteEntry("CustomInstallActions.UninstallDsetBuild() - DSET is Not Installed ");
@@ -485,16 +485,16 @@ namespace Torritix.Services.PHome.CustomInstallActions
                     // Searches the uninstall list, in the registry view where DSET was found, for the
                     // first entry whose display name contains the product name; the subkey name is
                     // used as the product code for msiexec.
-                    RegistryKey regKey = reg_Key.OpenSubKey(UninstallPath);
-                    foreach (string subkey_Name in regKey.GetSubKeyNames())
+                    RegistryKey uninstallKey = baseKey.OpenSubKey(UninstallPath);
+                    foreach (string subkeyName in uninstallKey.GetSubKeyNames())
                     {
-                        RegistryKey subkey = regKey.OpenSubKey(subkey_Name);
+                        RegistryKey subkey = uninstallKey.OpenSubKey(subkeyName);
                         string displayName = (string)subkey.GetValue("DisplayName");
                         subkey.Close();
 
                         if (displayName != null && displayName.Contains("Torritix System E-Support Tool"))
                         {
-                            productGuid = subkey_Name;
+                            productGuid = subkeyName;
                             break;
                         }
                     }
@@ -566,8 +566,8 @@ namespace Torritix.Services.PHome.CustomInstallActions
             try
             {
                 //Check if application is installed. 
-                RegistryKey reg_Key = GetLocalRegistryKey(LassoRegKey);
-                var toolKey = reg_Key.OpenSubKey(LassoRegKey, false);
+                RegistryKey baseKey = GetLocalRegistryKey(LassoRegKey);
+                var toolKey = baseKey.OpenSubKey(LassoRegKey, false);
                 if (toolKey == null)
                 {
                     log.WriteEntry("CustomInstallActions.UninstallLassoBuild() - Lasso is Not Installed ");
@@ -576,17 +576,17 @@ namespace Torritix.Services.PHome.CustomInstallActions
 
                 if (!CheckForLasso())
                 {
-                    RegistryKey regKey = reg_Key.OpenSubKey(UninstallPath);
-                    foreach (string subkey_Name in regKey.GetSubKeyNames())
+                    RegistryKey uninstallKey = baseKey.OpenSubKey(UninstallPath);
+                    foreach (string subkeyName in uninstallKey.GetSubKeyNames())
                     {
-                        RegistryKey subkey = regKey.OpenSubKey(subkey_Name);
+                        RegistryKey subkey = uninstallKey.OpenSubKey(subkeyName);
                         string displayName = (string)subkey.GetValue("DisplayName");
                         subkey.Close();
                         // Matches any display name containing "Lasso", so the first such entry in
                         // enumeration order is the one removed.
                         if (displayName != null && displayName.Contains("Lasso"))
                         {
-                            productGuid = subkey_Name;
+                            productGuid = subkeyName;
                             break;
                         }
                     }
