@@ -4,6 +4,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
     using Torritix.Services.Ph.Ome.Persistence;
     using Torritix.Services.PHome.Console.Common;
     using Torritix.Services.PHome.Objects.Persistable;
+    using Torritix.Services.PHome.Objects.Serviceable;
     using Torritix.Services.PHome.Setting;
     using Microsoft.Win32;
     using System;
@@ -11,6 +12,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
     using System.Data.Common;
     using System.Data.SQLite;
     using System.Diagnostics;
+    using System.Globalization;
     using System.IO;
     using System.Management;
     using System.Net;
@@ -87,7 +89,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
         private static void Main(string[] args)
         {
             log.Source = "Application";
-            var installedCulture = System.Globalization.CultureInfo.InstalledUICulture;
+            var installedCulture = CultureInfo.InstalledUICulture;
             if (string.IsNullOrEmpty(installedCulture.Name) || !SupportedCultures.Contains(installedCulture.Name))
             {
                 CultureName = "en-US";
@@ -98,7 +100,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
             }
             // The UI culture is pinned to one of the supported cultures; CultureName also selects
             // the message text in the uninstall methods.
-            System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(CultureName);
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo(CultureName);
             // Exactly one command word is expected; calling with no arguments throws
             // IndexOutOfRangeException, and an unknown word does nothing.
             if (args[0] == "configureSecureUI")
@@ -269,7 +271,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
                         ApplicationSettings.SendEmail = true;
 
                     //Update primary REM contact information
-                    if (!persistenceManager.IsDefaultGroupContactPresent(Torritix.Services.PHome.Objects.Serviceable.UserType.Primary, 1))
+                    if (!persistenceManager.IsDefaultGroupContactPresent(UserType.Primary, 1))
                     {
                         var primaryContactInformation = new ContactInformation
                         {
@@ -284,7 +286,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
                         var groupContactMapper = new GroupContactMapper
                         {
                             GroupId = persistenceManager.GetDefaultGroup(),
-                            UserType = Torritix.Services.PHome.Objects.Serviceable.UserType.Primary,
+                            UserType = UserType.Primary,
                             ContactInformation = primaryContactInformation,
                             ShippingAddress = null
                         };
@@ -295,7 +297,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
                     }
 
                     //Update secondary contact information
-                    if (!string.IsNullOrWhiteSpace(secondaryContactFirstName) && !persistenceManager.IsDefaultGroupContactPresent(Torritix.Services.PHome.Objects.Serviceable.UserType.Secondary, 1))
+                    if (!string.IsNullOrWhiteSpace(secondaryContactFirstName) && !persistenceManager.IsDefaultGroupContactPresent(UserType.Secondary, 1))
                     {
                         var secondaryContactInformation = new ContactInformation
                         {
@@ -309,7 +311,7 @@ namespace Torritix.Services.PHome.CustomInstallActions
                         var groupContactMapper = new GroupContactMapper
                         {
                             GroupId = persistenceManager.GetDefaultGroup(),
-                            UserType = Torritix.Services.PHome.Objects.Serviceable.UserType.Secondary,
+                            UserType = UserType.Secondary,
                             ContactInformation = secondaryContactInformation,
                             ShippingAddress = null
                         };
